@@ -18,6 +18,7 @@ namespace BetterStaves
         internal static ConfigEntry<bool> Fracturing;
         internal static ConfigEntry<bool> Protection;
         internal static ConfigEntry<string> ProtectionStyle;
+        internal static ConfigEntry<bool> Trollstav;
         internal static ManualLogSource Log;
         private Harmony _harmony;
         private ConfigSync _sync;
@@ -40,6 +41,7 @@ namespace BetterStaves
             Frost = Bind(_sync, "Staff of Frost", "Hide the frost launch and impact smoke.");
             Fracturing = Bind(_sync, "Staff of Fracturing", "Reduce projectile explosion sounds by 75% and remove camera shake.");
             Protection = Bind(_sync, "Staff of Protection", "Replace the distorting shield bubble with the selected visual.");
+            Trollstav = Bind(_sync, "Trollstav", "Allow one troll summon at a time, with 600 maximum health per staff quality.");
             // The style is a string limited to four choices, so it is bound here rather than
             // through the boolean helper.
             ProtectionStyle = Config.Bind(
