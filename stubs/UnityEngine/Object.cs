@@ -351,22 +351,29 @@ public static class EngineLoop
     /// <summary>Runs the end-of-frame destruction of everything passed to Destroy.</summary>
     public static void DestroyPending()
     {
-        foreach (Object obj in DestroyQueue.ToList())
+        while (DestroyQueue.Count > 0)
         {
-            if (obj is GameObject gameObject)
-                gameObject.DestroyNow();
-            else if (obj is Component component && !component.m_destroyed)
-            {
-                if (component is MonoBehaviour { m_awake: true } b)
-                {
-                    if (b.enabled && b.gameObject.activeInHierarchy)
-                        b.Call("OnDisable");
-                    b.Call("OnDestroy");
-                }
-                component.m_destroyed = true;
-                component.gameObject.m_components.Remove(component);
-            }
+            List<Object> batch = DestroyQueue.ToList();
+            DestroyQueue.Clear();
+            foreach (Object obj in batch)
+                DestroyOne(obj);
         }
-        DestroyQueue.Clear();
+    }
+
+    static void DestroyOne(Object obj)
+    {
+        if (obj is GameObject gameObject)
+            gameObject.DestroyNow();
+        else if (obj is Component component && !component.m_destroyed)
+        {
+            if (component is MonoBehaviour { m_awake: true } b)
+            {
+                if (b.enabled && b.gameObject.activeInHierarchy)
+                    b.Call("OnDisable");
+                b.Call("OnDestroy");
+            }
+            component.m_destroyed = true;
+            component.gameObject.m_components.Remove(component);
+        }
     }
 }
