@@ -41,9 +41,12 @@ internal static class Program
         string mode = options.FirstOrDefault() ?? "single";
 
         _client = mode == "client";
+        BepInEx.Logging.Logger.LogEvent += (_, e) =>
+        {
+            if (e.Source.SourceName == BetterStavesPlugin.Name)
+                LogLines.Add(e.ToString());
+        };
         _plugins = vanilla ? new() : Chainloader.Start(typeof(BetterStavesPlugin).Assembly);
-        if (!vanilla)
-            BetterStavesPlugin.Log.LogEvent += (_, e) => LogLines.Add(e.ToString());
         World world = new();
         if (mode == "server")
             Console.WriteLine($"listening on port {world.Net.StartServer(int.Parse(options[1]))}");

@@ -1,6 +1,7 @@
 /*
  * Stand-in for the plug-in loader's logging (BepInEx.Logging): a named log source that writes each
- * line to the console and raises LogEvent, so a host can collect the lines.
+ * line to the console and raises LogEvent, and Logger, whose LogEvent gets the lines of every source,
+ * so a host can collect them from before a plug-in starts.
  */
 using System;
 
@@ -28,6 +29,13 @@ namespace BepInEx.Logging
         public override string ToString() => $"[{Level,-7}:{Source.SourceName}] {Data}";
     }
 
+    public static class Logger
+    {
+        public static event EventHandler<LogEventArgs> LogEvent;
+
+        internal static void Log(ManualLogSource source, LogEventArgs args) => LogEvent?.Invoke(source, args);
+    }
+
     public sealed class ManualLogSource
     {
         public ManualLogSource(string sourceName) => SourceName = sourceName;
@@ -44,6 +52,7 @@ namespace BepInEx.Logging
             LogEventArgs args = new(data, level, this);
             Console.WriteLine(args);
             LogEvent?.Invoke(this, args);
+            Logger.Log(this, args);
         }
     }
 }
