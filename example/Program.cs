@@ -75,9 +75,9 @@ internal static class Program
                 break;
             EngineLoop.Tick(0.02f);
         }
+        Object.Destroy(world.Net.gameObject);
         foreach (BaseUnityPlugin plugin in _plugins)
             Object.Destroy(plugin);
-        Object.Destroy(world.Net.gameObject);
         EngineLoop.DestroyPending();
         Console.WriteLine("bye");
         return 0;
