@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -103,5 +104,25 @@ public sealed class RuleTests
         Assert.Equal(1000f, troll.GetMaxHealth());
         Assert.Empty(_game.World.Player.m_skillRaises);
         Assert.Equal("Cannot initialize Trollstav summon: its network view is not owned or valid.", _game.Log.Single());
+    }
+
+    [Fact]
+    public void TrollstavCastDoesNotCountItsOwnTrollAgainstTheCap()
+    {
+        GameObject spawn = new("staff_redtroll_spawn(Clone)");
+        _game.World.Effects.Add(spawn);
+        SpawnAbility ability = spawn.AddComponent<SpawnAbility>();
+        ability.m_spawnPrefab = new[] { _game.World.TrollPrefab };
+        IEnumerator cast = TrollstavChanges.TrackSpawn(ability, SummonThenWait(_game.World.TrollPrefab), _game.World.Player, 1);
+        while (cast.MoveNext()) { }
+        Assert.Null(_game.World.Player.m_lastMessage);
+        Assert.Equal(600f, _game.World.Trolls().Single().GetMaxHealth());
+    }
+
+    static IEnumerator SummonThenWait(GameObject prefab)
+    {
+        yield return null;
+        Object.Instantiate(prefab, Vector3.zero, Quaternion.identity);
+        yield return null;
     }
 }

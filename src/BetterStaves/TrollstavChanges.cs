@@ -141,14 +141,16 @@ static class TrollstavChanges
         SpawnAbility ability, IEnumerator original, Player caster, int quality)
     {
         bool yielded = false;
+        int spawned = 0;
         try
         {
             while (true)
             {
-                // From the second step on, any counted instance of the troll prefab ends the cast:
-                // the max-summon message is shown and the ability object is destroyed.
+                // From the second step on, any counted instance of the troll prefab that this cast
+                // did not spawn ends the cast: the max-summon message is shown and the ability
+                // object is destroyed.
                 if (yielded && SpawnSystem.GetNrOfInstances(ability.m_spawnPrefab[0],
-                    ability.transform.position, 0f, false, false) >= 1)
+                    ability.transform.position, 0f, false, false) >= spawned + 1)
                 {
                     caster.Message(MessageHud.MessageType.Center, ability.m_maxSummonReached);
                     UnityEngine.Object.Destroy(ability.gameObject);
@@ -174,6 +176,7 @@ static class TrollstavChanges
                 // including on the final step.
                 foreach (Character character in tempSpawnedCharacters)
                     InitializeTroll(character, caster, quality);
+                spawned += tempSpawnedCharacters.Count;
                 if (!more)
                     yield break;
                 yielded = true;
