@@ -109,10 +109,9 @@ public sealed class RuleTests
     [Fact]
     public void TrollstavCastDoesNotCountItsOwnTrollAgainstTheCap()
     {
-        GameObject spawn = new("staff_redtroll_spawn(Clone)");
+        GameObject spawn = _game.World.Casts["StaffRedTroll"].Create(Vector3.zero, Quaternion.identity).Single();
         _game.World.Effects.Add(spawn);
-        SpawnAbility ability = spawn.AddComponent<SpawnAbility>();
-        ability.m_spawnPrefab = new[] { _game.World.TrollPrefab };
+        SpawnAbility ability = spawn.GetComponent<SpawnAbility>();
         IEnumerator cast = TrollstavChanges.TrackSpawn(ability, SummonThenWait(_game.World.TrollPrefab), _game.World.Player, 1);
         while (cast.MoveNext()) { }
         Assert.Null(_game.World.Player.m_lastMessage);
