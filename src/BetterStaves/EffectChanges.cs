@@ -212,9 +212,9 @@ static class EffectChanges
     /// </summary>
     static bool IsEffectRoot(Component component, params string[] names)
     {
-        string clean = component.gameObject.name;
+        string name = component.gameObject.name;
         foreach (string expected in names)
-            if (clean == expected || clean == expected + "(Clone)")
+            if (name == expected || name == expected + "(Clone)")
                 return true;
         return false;
     }
