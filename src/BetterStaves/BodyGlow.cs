@@ -166,12 +166,12 @@ internal sealed class BodyGlow : MonoBehaviour
 
     private void AddAura(Renderer renderer)
     {
-        GameObject gameObject = new("BetterStaves_BodyAura");
+        GameObject aura = new("BetterStaves_BodyAura");
         // Passing false for worldPositionStays places the aura at the renderer's local origin, so
         // it follows the renderer.
-        gameObject.transform.SetParent(renderer.transform, false);
+        aura.transform.SetParent(renderer.transform, false);
 
-        ParticleSystem particleSystem = gameObject.AddComponent<ParticleSystem>();
+        ParticleSystem particleSystem = aura.AddComponent<ParticleSystem>();
         // A new particle system plays on awake by default. Stopping and clearing it lets the
         // settings below start cleanly at Play.
         particleSystem.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
@@ -209,11 +209,11 @@ internal sealed class BodyGlow : MonoBehaviour
         // Vertex colours are ignored, so every particle keeps the red start colour.
         shape.useMeshColors = false;
 
-        ParticleSystemRenderer particleRenderer = gameObject.GetComponent<ParticleSystemRenderer>();
+        ParticleSystemRenderer particleRenderer = aura.GetComponent<ParticleSystemRenderer>();
         particleRenderer.sharedMaterial = _material;
 
         particleSystem.Play();
-        _auras.Add(renderer, gameObject);
+        _auras.Add(renderer, aura);
     }
 
     /// <summary>
@@ -223,15 +223,15 @@ internal sealed class BodyGlow : MonoBehaviour
 
     private void ClearAuras()
     {
-        foreach (GameObject gameObject in _auras.Values)
+        foreach (GameObject aura in _auras.Values)
         {
             // Null entries are aura objects Unity has already destroyed, for example together with
             // their renderer.
-            if (gameObject == null)
+            if (aura == null)
                 continue;
 
-            gameObject.SetActive(false);
-            Destroy(gameObject);
+            aura.SetActive(false);
+            Destroy(aura);
         }
 
         _auras.Clear();
