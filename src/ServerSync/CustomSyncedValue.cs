@@ -23,9 +23,7 @@ internal sealed class CustomSyncedValue<T> : CustomSyncedValueBase
     /// </summary>
     public void AssignLocalValue(T value)
     {
-        bool local = localIsOwner;
-
-        if (local)
+        if (localIsOwner)
         {
             Value = value;
         }
